@@ -124,7 +124,7 @@ namespace SpindleSSMSAddIn10_2008
         public void ShowInfo(string text)
         {
             object o = null;
-            ServiceCache.VSMonitorSelection.GetCurrentElementValue(1, ref o);
+            ServiceCache.VSMonitorSelection.GetCurrentElementValue(1, out o);
             Microsoft.VisualStudio.Shell.Interop.IVsWindowFrame window = (Microsoft.VisualStudio.Shell.Interop.IVsWindowFrame)o;
 
             object oparent;
@@ -349,7 +349,7 @@ namespace SpindleSSMSAddIn10_2008
         {
             get
             {
-                return new IntPtr(_applicationObject.MainWindow.HWnd);
+                return _applicationObject.MainWindow.HWnd;
             }
         }
 
