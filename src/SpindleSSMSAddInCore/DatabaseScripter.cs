@@ -42,7 +42,7 @@ namespace SpindleSSMSAddInCore
             return files.Length;
         }
 
-        private static string Quote(string value) => "'" + value.Replace("'", "''") + "'";
+        private static string Quote(string value, string mark = "'") => mark + value.Replace(mark, mark + mark) + mark;
 
         private static List<string[]> Query(string connStr, string dbName, string sql)
         {
@@ -72,10 +72,11 @@ namespace SpindleSSMSAddInCore
             {
                 return obj[3];
             }
-            IEnumerable<string> columns = Query(connStr, dbName, "SELECT COLUMN_NAME, DATA_TYPE, CHARACTER_MAXIMUM_LENGTH, IS_NULLABLE FROM INFORMATION_SCHEMA.COLUMNS"
+            IEnumerable<string> columns = Query(connStr, dbName, "SELECT COLUMN_NAME, DATA_TYPE, CASE WHEN DATA_TYPE NOT IN ('text','ntext','image','xml') THEN CHARACTER_MAXIMUM_LENGTH END, IS_NULLABLE,"
+                + " CASE WHEN DATA_TYPE IN ('decimal','numeric') THEN NUMERIC_PRECISION END, NUMERIC_SCALE FROM INFORMATION_SCHEMA.COLUMNS"
                 + " WHERE TABLE_SCHEMA = " + Quote(obj[0]) + " AND TABLE_NAME = " + Quote(obj[1]) + " ORDER BY ORDINAL_POSITION")
-                .Select(c => "    " + c[0] + " " + c[1] + (c[2] == null ? "" : "(" + (c[2] == "-1" ? "max" : c[2]) + ")") + (c[3] == "YES" ? " NULL" : " NOT NULL"));
-            return "CREATE TABLE " + obj[0] + "." + obj[1] + " (\r\n" + string.Join(",\r\n", columns) + "\r\n)";
+                .Select(c => "    " + Quote(c[0], "\"") + " " + c[1] + (c[4] != null ? "(" + c[4] + "," + c[5] + ")" : c[2] == null ? "" : "(" + (c[2] == "-1" ? "max" : c[2]) + ")") + (c[3] == "YES" ? " NULL" : " NOT NULL"));
+            return "CREATE TABLE " + Quote(obj[0], "\"") + "." + Quote(obj[1], "\"") + " (\r\n" + string.Join(",\r\n", columns) + "\r\n)";
         }
     }
 }

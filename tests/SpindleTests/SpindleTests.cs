@@ -34,12 +34,12 @@ namespace SpindleTests
         [Fact]
         public void ScriptObjectOpensTheCreateScriptOrShowsNotFound()
         {
-            SsmsForm ssms = Start("CREATE TABLE customer (id int NOT NULL, name varchar(50))");
+            SsmsForm ssms = Start("CREATE TABLE customer (price numeric(9,2) NOT NULL, name varchar(50))");
             TabControl tabs = ssms.Controls.OfType<TabControl>().Single();
-            ToolStripItem button = ssms.Controls.OfType<ToolStrip>().Single(bar => bar.Text == "SQL Editor").Items["SpindleSSMSAddIn10_2008.Connect.ScriptObject"];
+            ToolStripItem button = ssms.Controls.OfType<ToolStrip>().Single().Items[0];
             ((TextBox)tabs.TabPages[0].Controls[0]).AppendText("select * from customer");
             button.PerformClick();
-            Assert.Equal("CREATE TABLE public.customer (\r\n    id integer NOT NULL,\r\n    name character varying(50) NULL\r\n)", tabs.TabPages[1].Controls[0].Text);
+            Assert.Equal("CREATE TABLE \"public\".\"customer\" (\r\n    \"price\" numeric(9,2) NOT NULL,\r\n    \"name\" character varying(50) NULL\r\n)", tabs.TabPages[1].Controls[0].Text);
             ((TextBox)tabs.TabPages[1].Controls[0]).AppendText(" nosuch");
             button.PerformClick();
             Assert.Equal(2, tabs.TabCount);
