@@ -52,8 +52,6 @@ namespace Microsoft.SqlServer.Management.UI.VSIntegration.Editors
 
     public enum ScriptType { Sql }
 
-    public enum ESProviderType { Sql }
-
     public class CurrentlyActiveWndConnectionInfo
     {
         public UIConnectionInfo UIConnectionInfo { get; set; }
@@ -62,7 +60,6 @@ namespace Microsoft.SqlServer.Management.UI.VSIntegration.Editors
 
     public interface IScriptFactory
     {
-        ESProviderType OpenFileMode { get; }
         CurrentlyActiveWndConnectionInfo CurrentlyActiveWndConnectionInfo { get; }
         void CreateNewBlankScript(ScriptType scriptType, UIConnectionGroupInfo group, IDbConnection connection);
     }

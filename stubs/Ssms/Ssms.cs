@@ -62,7 +62,6 @@ namespace Ssms
         public object Commands => this;
         public object CommandBars => Controls.OfType<ToolStrip>().ToDictionary(bar => (object)bar.Text);
         public string ProgID => "SpindleSSMSAddIn10_2008.Connect";
-        public ESProviderType OpenFileMode => ESProviderType.Sql;
         public CurrentlyActiveWndConnectionInfo CurrentlyActiveWndConnectionInfo { get; private set; }
 
         [STAThread]

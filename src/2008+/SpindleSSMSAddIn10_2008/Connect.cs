@@ -94,7 +94,6 @@ namespace SpindleSSMSAddIn10_2008
             hr = prj.GenerateUniqueItemName(VSITEMID_CONST.VSITEMID_ROOT, string.Empty, string.Empty, out name);
             Marshal.ThrowExceptionForHR(hr); 
 
-            ESProviderType provType = ServiceCache.ScriptFactory.OpenFileMode;
             IScriptFactory factory = ServiceCache.ScriptFactory;
             UIConnectionInfo ci = factory.CurrentlyActiveWndConnectionInfo.UIConnectionInfo;
             IDbConnection connection = UIConnectionInfoUtil.GetServerType(ci).GetConnectionObject(ci);
@@ -352,7 +351,5 @@ namespace SpindleSSMSAddIn10_2008
                 return _applicationObject.MainWindow.HWnd;
             }
         }
-
-        private static Action<object,object> b;
     }
 }
