@@ -104,9 +104,7 @@ namespace SpindleSSMSAddIn10_2008
 
         public IDocumentWrapper CurrentDocument()
         {
-            AddIn10DocumentWrapper dw = new AddIn10DocumentWrapper(_dte.ActiveDocument);
-            
-            return dw;
+            return new AddIn10DocumentWrapper(_dte.ActiveDocument);
         }
 
         public string ConnectionString
@@ -127,7 +125,7 @@ namespace SpindleSSMSAddIn10_2008
             Microsoft.VisualStudio.Shell.Interop.IVsWindowFrame window = (Microsoft.VisualStudio.Shell.Interop.IVsWindowFrame)o;
 
             object oparent;
-            window.GetProperty(-3001, out oparent);
+            window.GetProperty((int)__VSFPROPID.VSFPROPID_DocView, out oparent);
 
             FieldInfo fi = oparent.GetType().GetField("m_Editor", BindingFlags.NonPublic | BindingFlags.Instance);
             Control c = (Control)fi.GetValue(oparent);
@@ -174,7 +172,7 @@ namespace SpindleSSMSAddIn10_2008
 
                     if (os != null)
                     {
-                        Type osType = ((object)os).GetType();
+                        Type osType = os.GetType();
                         Type osInterface = osType.GetInterface("IObjectExplorerEventProvider");
                         if (osInterface != null)
                         {
@@ -335,7 +333,7 @@ namespace SpindleSSMSAddIn10_2008
                     command = commands.AddNamedCommand2(_addInInstance, cmd.Name,
                         cmd.ButtonText, cmd.ToolTip, true, 59, ref contextGUIDS, (int)vsCommandStatus.vsCommandStatusSupported | (int)vsCommandStatus.vsCommandStatusEnabled,
                         (int)vsCommandStyle.vsCommandStylePictAndText, vsCommandControlType.vsCommandControlTypeButton);
-                    CommandBarButton commandBarButton = (CommandBarButton)command.AddControl(oExtSubmenu, 1);
+                    command.AddControl(oExtSubmenu, 1);
                 }
             }
             catch (ArgumentException ae)
