@@ -119,6 +119,7 @@ namespace Ssms
         }
     }
 
+    // A named command and its button
     internal class CommandButton : ToolStripButton
     {
         public object AddControl(object owner, int position)
@@ -154,6 +155,7 @@ namespace Ssms
         public void WordRight(bool extend, int count) => m_Editor.SelectionLength = Regex.Match(m_Editor.Text.Substring(m_Editor.SelectionStart), @"^\w*").Length;
     }
 
+    // Hands an interface call on to the target's member of that name
     internal class Forwarder : RealProxy, IRemotingTypeInfo
     {
         public object Target { get; }
